@@ -82,9 +82,9 @@ namespace BriroZa
             Console.InputEncoding = System.Text.Encoding.UTF8;
 
             var input = string.Empty;
-            // The loop ends after "quit" has been passed to ExecuteCommand, which ignores it.
-            // "exit" is ignored the same way but does not end the loop.
-            while (!string.Equals(input, "quit", StringComparison.OrdinalIgnoreCase))
+            // The loop ends after "quit" or "exit" has been passed to ExecuteCommand, which ignores both.
+            while (!string.Equals(input, "quit", StringComparison.OrdinalIgnoreCase)
+                   && !string.Equals(input, "exit", StringComparison.OrdinalIgnoreCase))
             {
                 input = Console.ReadLine();
                 ExecuteCommand(input);
@@ -169,7 +169,7 @@ namespace BriroZa
                 case "pin":
                     return ParseCommandWithArgs<BRIROZA_SCHEMA.Commands.PinCommand>(input);
                 case "unpair":
-                    return ParseCommandWithArgs<BRIROZA_SCHEMA.Commands.PairCommand>(input);
+                    return ParseCommandWithArgs<BRIROZA_SCHEMA.Commands.UnPairCommand>(input);
                 case "scan":
                     return ParseCommandWithArgs<BRIROZA_SCHEMA.Commands.ScanCommand>(input);
                 case "scantypes":
