@@ -199,6 +199,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     {
         private const int MaximumWriteLength = 20;
         private readonly BluetoothLEDevice _owner;
+        private readonly object _notificationsLock = new object();
         private Task _notifications = Task.CompletedTask;
 
         internal GattCharacteristic(BluetoothLEDevice owner)
@@ -225,7 +226,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
             if (bytes.Length > MaximumWriteLength)
                 return Task.FromResult(GattCommunicationStatus.ProtocolError);
 
-            lock (this)
+            lock (_notificationsLock)
                 _notifications = _notifications.ContinueWith(_ =>
                     ValueChanged?.Invoke(this, new GattValueChangedEventArgs(bytes.AsBuffer())));
             return Task.FromResult(GattCommunicationStatus.Success);
