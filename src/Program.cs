@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -17,8 +18,8 @@ namespace BriroZa
     {
         private static Windows10DeviceDiscoverer _discoverer = new Windows10DeviceDiscoverer();
 
-        private static Dictionary<string, TELRELOR.DeviceCommunication.DataLink.IDiveComputerDataLink> _connectedComputers =
-            new Dictionary<string, TELRELOR.DeviceCommunication.DataLink.IDiveComputerDataLink>();
+        private static ConcurrentDictionary<string, TELRELOR.DeviceCommunication.DataLink.IDiveComputerDataLink> _connectedComputers =
+            new ConcurrentDictionary<string, TELRELOR.DeviceCommunication.DataLink.IDiveComputerDataLink>();
 
         private static Windows10DeviceConnector _connector;
 
@@ -82,11 +83,13 @@ namespace BriroZa
             Console.InputEncoding = System.Text.Encoding.UTF8;
 
             var input = string.Empty;
-            // The loop ends after "quit" or "exit" has been passed to ExecuteCommand, which ignores both.
+            // The loop ends after "quit" or "exit" has been passed to ExecuteCommand, which ignores both,
+            // or at the end of input.
             while (!string.Equals(input, "quit", StringComparison.OrdinalIgnoreCase)
                    && !string.Equals(input, "exit", StringComparison.OrdinalIgnoreCase))
             {
                 input = Console.ReadLine();
+                if (input == null) break;
                 ExecuteCommand(input);
             }
         }
@@ -99,8 +102,9 @@ namespace BriroZa
             do
             {
                 var input = Console.ReadLine();
-                // A null command means the parser has already written its own error line. The loop
-                // reads on, and a null never ends it.
+                // The end of input ends the loop. A null command means the parser has already
+                // written its own error line, and the loop reads on.
+                if (input == null) break;
                 command = ParseJsonCommand(input);
                 if (command != null) ExecuteJsonCommand(command);
             } while (command == null || !string.Equals(command.CommandName, "quit", StringComparison.OrdinalIgnoreCase));
@@ -359,6 +363,7 @@ namespace BriroZa
                     {
                          Console.WriteLine($"Invalid connection type:" + JsonConvert.SerializeObject(connectionType));
                          Console.WriteLine($"Valid connection types are : {1} (Classic) or {2} (BTLE).");
+                         break;
                     }
                     var protocolResult = await _connector.GetAvailableConnectionProtocols(remainingTokens[0], connectionType);
                     Console.WriteLine(JsonConvert.SerializeObject(protocolResult));
@@ -398,7 +403,7 @@ namespace BriroZa
                             Console.WriteLine($"Disconnected:{deviceId}");
                             // Removing the entry by the id the event reports keeps the dictionary
                             // in step with the device's actual state.
-                            _connectedComputers.Remove(deviceId);
+                            _connectedComputers.TryRemove(deviceId, out _);
                         };
                         _connectedComputers[remainingTokens[0]].OnFrameReady += (sender, eventArgs) => { };
                         var result3 = new BRIROZA_SCHEMA.DeviceCommunication.Connection.ConnectionResult
@@ -496,9 +501,10 @@ namespace BriroZa
                         break;
                     }
 
-                    // StringToByteArray reads fixed two-character pairs, so an odd length is
-                    // rejected before the conversion. For example, "34f354" gives 3 bytes.
-                    if (remainingTokens[1].Length % 2 != 0)
+                    // StringToByteArray reads fixed two-character pairs of hex digits, so an odd length
+                    // or another character is rejected before the conversion. For example, "34f354"
+                    // gives 3 bytes.
+                    if (remainingTokens[1].Length % 2 != 0 || !remainingTokens[1].All(char.IsAsciiHexDigit))
                     {
                         Console.WriteLine("Frame data is invalid. Data must be hex digit pairs e.g., 34f354");
                         break;
@@ -670,7 +676,7 @@ namespace BriroZa
                             // The entry is removed when the device reports a disconnect, not when
                             // disconnect is sent. Between the two, the device still counts as
                             // connected.
-                            _connectedComputers.Remove(deviceId);
+                            _connectedComputers.TryRemove(deviceId, out _);
                         };
                         // Forwards each frame arrival as a frameready event carrying the device
                         // id. The frame is not read here; the script must call readframe to take

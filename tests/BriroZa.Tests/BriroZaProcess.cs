@@ -46,6 +46,11 @@ namespace BriroZa.Tests
             _process.StandardInput.Flush();
         }
 
+        public void CloseInput()
+        {
+            _process.StandardInput.Close();
+        }
+
         /// <summary>
         /// Returns the first line not returned before that contains the text, reading on until it
         /// comes. Events and responses may arrive in any order.

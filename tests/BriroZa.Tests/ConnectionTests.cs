@@ -19,7 +19,6 @@ namespace BriroZa.Tests
                 briroZa.Send("protocols le-kelp 3");
                 briroZa.WaitFor("Invalid connection type:3");
                 briroZa.WaitFor("Valid connection types are");
-                briroZa.WaitFor("{\"AvailableProtocols\":null,\"Success\":false");
             }
         }
 
@@ -91,6 +90,8 @@ namespace BriroZa.Tests
             {
                 briroZa.Send("connect le-reef 2");
                 briroZa.WaitFor("Connected:");
+                briroZa.Send("sendframe le-reef 0g");
+                briroZa.WaitFor("Frame data is invalid.");
                 briroZa.Send("sendframe le-reef " + frame);
                 briroZa.WaitFor("Sent:{\"Success\":true");
                 briroZa.Send("readframe le-reef 1000");

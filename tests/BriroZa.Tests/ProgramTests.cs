@@ -39,8 +39,10 @@ namespace BriroZa.Tests
             }
         }
 
-        [Fact]
-        public void JsonModeAnswersWithReceiptsAndErrorCodes()
+        [Theory]
+        [InlineData("{\"CommandName\":\"quit\",\"ReceiptNumber\":2}")]
+        [InlineData(null)]
+        public void JsonModeAnswersWithReceiptsAndErrorCodesAndEnds(string end)
         {
             using (var briroZa = new BriroZaProcess("--json"))
             {
@@ -50,7 +52,10 @@ namespace BriroZa.Tests
                 briroZa.WaitFor("{\"ErrorCode\":1,");
                 briroZa.Send("{\"CommandName\":\"fly\",\"ReceiptNumber\":1}");
                 briroZa.WaitFor("{\"ErrorCode\":2,\"ErrorMessage\":\"Unknown command: fly\"}");
-                briroZa.Send("{\"CommandName\":\"quit\",\"ReceiptNumber\":2}");
+                if (end == null)
+                    briroZa.CloseInput();
+                else
+                    briroZa.Send(end);
                 Assert.True(briroZa.Exits());
             }
         }
