@@ -332,23 +332,22 @@ namespace BriroZa
                     Console.WriteLine(JsonConvert.SerializeObject(bondedDevices, Formatting.Indented));
                     break;
                 case "scan":
-                    // The scan argument is a scan-type integer, as listed by scantypes, even
-                    // though the variable is named timeout.
-                    if (remainingTokens.Length < 1 || !int.TryParse(remainingTokens[0],out int timeout))
+                    // The scan argument is a scan-type integer, as listed by scantypes.
+                    if (remainingTokens.Length < 1 || !int.TryParse(remainingTokens[0],out int scanType))
                     {
                         PrintHelp(command);
                         break;
                     }
 
-                    var result = await _discoverer.ScanForDevicesAsync(timeout);
+                    var result = await _discoverer.ScanForDevicesAsync(scanType);
                     if (!result.Success)
                         Console.WriteLine($"Could not start scan:" + JsonConvert.SerializeObject(result));
 
                     break;
                 case "stopscan":
-                    var result2 = await _discoverer.StopScanForDevicesAsync();
-                    if (!result2.Success)
-                        Console.WriteLine($"Could not stop scan:" + JsonConvert.SerializeObject(result2));
+                    var stopScanResult = await _discoverer.StopScanForDevicesAsync();
+                    if (!stopScanResult.Success)
+                        Console.WriteLine($"Could not stop scan:" + JsonConvert.SerializeObject(stopScanResult));
                     break;
                 case "protocols":
                     // The device id comes first and the connection type second. The help text
@@ -406,7 +405,7 @@ namespace BriroZa
                             _connectedComputers.TryRemove(deviceId, out _);
                         };
                         _connectedComputers[remainingTokens[0]].OnFrameReady += (sender, eventArgs) => { };
-                        var result3 = new BRIROZA_SCHEMA.DeviceCommunication.Connection.ConnectionResult
+                        var connectionResult = new BRIROZA_SCHEMA.DeviceCommunication.Connection.ConnectionResult
                         {
                             Success = connectResult.Success,
                             ErrorMessage = connectResult.ErrorMessage,
@@ -415,7 +414,7 @@ namespace BriroZa
                             ConnectionType = connectResult.DeviceConnection.ConnectionType,
                             ConnectionProtocol = connectResult.DeviceConnection.ConnectionProtocol
                         };
-                        Console.WriteLine($"Connected:" + JsonConvert.SerializeObject(result3));
+                        Console.WriteLine($"Connected:" + JsonConvert.SerializeObject(connectionResult));
                     }
                     else
                     {
@@ -519,7 +518,7 @@ namespace BriroZa
                     break;
                 case "readframe":
                     // The timeout is in milliseconds and is passed straight to readFrameAsync.
-                    if (remainingTokens.Length < 2 || !int.TryParse(remainingTokens[1], out var timoutInMs))
+                    if (remainingTokens.Length < 2 || !int.TryParse(remainingTokens[1], out var timeoutInMs))
                     {
                         PrintHelp(command);
                         break;
@@ -533,7 +532,7 @@ namespace BriroZa
                     }
 
                     var readResult =
-                        await _connectedComputers[remainingTokens[0]].readFrameAsync(timoutInMs);
+                        await _connectedComputers[remainingTokens[0]].readFrameAsync(timeoutInMs);
                     if (!readResult.Success)
                         Console.WriteLine($"Could not read:" + JsonConvert.SerializeObject(readResult));
                     else
@@ -591,9 +590,9 @@ namespace BriroZa
                 {
                     // Take the pin and clear it in one step, so each entered pin serves exactly
                     // one pairing request and a later request has to prompt again.
-                    var tp = _userProvidedPin;
+                    var pin = _userProvidedPin;
                     _userProvidedPin = null;
-                    return tp;
+                    return pin;
                 }
             }
 
@@ -651,7 +650,7 @@ namespace BriroZa
                     // The reply is built before the success check so that failures return the
                     // error fields too. Connection type and protocol are filled in only when a
                     // link exists.
-                    var connectResult2 = new BRIROZA_SCHEMA.DeviceCommunication.Connection.ConnectionResult
+                    var connectionResult = new BRIROZA_SCHEMA.DeviceCommunication.Connection.ConnectionResult
                     {
                         Success = connectResult.Success,
                         ErrorMessage = connectResult.ErrorMessage,
@@ -691,11 +690,11 @@ namespace BriroZa
                             Console.WriteLine(JsonConvert.SerializeObject(ev));
                         };
 
-                        connectResult2.ConnectionType = connectResult.DeviceConnection.ConnectionType;
-                        connectResult2.ConnectionProtocol = connectResult.DeviceConnection.ConnectionProtocol;
+                        connectionResult.ConnectionType = connectResult.DeviceConnection.ConnectionType;
+                        connectionResult.ConnectionProtocol = connectResult.DeviceConnection.ConnectionProtocol;
                     }
 
-                    EmitJsonResponse(command.ReceiptNumber, connectResult2);
+                    EmitJsonResponse(command.ReceiptNumber, connectionResult);
                     break;
                 case "pair":
                     var pairCommand = command as BRIROZA_SCHEMA.Commands.PairCommand;
@@ -777,8 +776,8 @@ namespace BriroZa
 
                     break;
                 case "frames":
-                    var framesAvailabeCommand = command as BRIROZA_SCHEMA.Commands.GetFramesAvailableCommand;
-                    if (!_connectedComputers.ContainsKey(framesAvailabeCommand.DeviceID))
+                    var framesAvailableCommand = command as BRIROZA_SCHEMA.Commands.GetFramesAvailableCommand;
+                    if (!_connectedComputers.ContainsKey(framesAvailableCommand.DeviceID))
                     {
                         Console.WriteLine(JsonConvert.SerializeObject(new BRIROZA_SCHEMA.DeviceCommunication.DataLink.DataLinkSendResult()
                             {
@@ -795,7 +794,7 @@ namespace BriroZa
                     EmitJsonResponse(command.ReceiptNumber, new BRIROZA_SCHEMA.DeviceCommunication.DataLink.DataLinkReadResult<int>()
                     {
                         Success = true,
-                        Data = _connectedComputers[framesAvailabeCommand.DeviceID].FramesReady
+                        Data = _connectedComputers[framesAvailableCommand.DeviceID].FramesReady
                     });
 
                     break;
@@ -854,9 +853,9 @@ namespace BriroZa
                 {
                     // Taking the pin clears it, so each pin command answers at most one pairing
                     // request.
-                    var tp = _userProvidedPin;
+                    var pin = _userProvidedPin;
                     _userProvidedPin = null;
-                    return tp;
+                    return pin;
                 }
             }
 
