@@ -357,11 +357,11 @@ namespace BriroZa
                         PrintHelp(command);
                         break;
                     }
-                    // Check if valid connection type. Only 1 and 2 are valid right now.
-                    if (connectionType != 1 && connectionType != 2)
+                    // Check if valid connection type. Only Classic and BTLE are valid right now.
+                    if (connectionType != ScanType.Classic && connectionType != ScanType.BTLE)
                     {
                          Console.WriteLine($"Invalid connection type:" + JsonConvert.SerializeObject(connectionType));
-                         Console.WriteLine($"Valid connection types are : {1} (Classic) or {2} (BTLE).");
+                         Console.WriteLine($"Valid connection types are : {ScanType.Classic} (Classic) or {ScanType.BTLE} (BTLE).");
                          break;
                     }
                     var protocolResult = await _connector.GetAvailableConnectionProtocols(remainingTokens[0], connectionType);
